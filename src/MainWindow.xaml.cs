@@ -255,8 +255,11 @@ namespace EVTATRA.Project.Setup
                 }
                 using (var response = (HttpWebResponse) await Task.Factory.FromAsync(request.BeginGetResponse, request.EndGetResponse, null))
                 using (Stream responseStream = response.GetResponseStream())
-                using (FileStream fileStream = new FileStream(tempFile, FileMode.Append, FileAccess.Write, FileShare.None))
+                using (FileStream fileStream = new FileStream(tempFile, response.StatusCode == HttpStatusCode.PartialContent ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
                 {
+                    // 服务器未按断点续传返回时从头下载
+                    if (response.StatusCode != HttpStatusCode.PartialContent)
+                        existingLength = 0;
                     long totalLength = existingLength + response.ContentLength;
                     byte[] buffer = new byte[8192];
                     int bytesRead;
@@ -282,7 +285,10 @@ namespace EVTATRA.Project.Setup
                 }
                 // 下载完成后重命名为最终文件
                 if (File.Exists(destFile))
+                {
+                    File.Delete(destFile + ".old");
                     File.Move(destFile, destFile + ".old");
+                }
                 File.Move(tempFile, destFile);
                 if (File.Exists(progressFile))
                     File.Delete(progressFile);
