@@ -105,8 +105,7 @@ namespace EVTATRA.Project.Setup
         /// <returns></returns>
         private string GetFallbackSetupPath()
         {
-            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EVTATRA", "EvtatraProject");
-            return path;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EVTATRA", "EvtatraProject");
         }
         #region 事件btnBrower_Click
         private void btnBrower_Click(object sender, RoutedEventArgs e)
@@ -173,7 +172,7 @@ namespace EVTATRA.Project.Setup
         #region 异步方法解压安装包文件
         private async Task<bool> ExportFiles()
         {
-            bool res = await Task.Run<bool>(() =>
+            return await Task.Run<bool>(() =>
             {
                 string fileName = Path.GetFileName(new Uri(FileUrl).LocalPath);
                 string zipPath = Path.Combine(SetupPath, fileName);
@@ -217,7 +216,6 @@ namespace EVTATRA.Project.Setup
                     return false;
                 }
             });
-            return res;
         }
         #endregion
         #region 异步方法下载更新包文件
