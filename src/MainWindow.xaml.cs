@@ -202,7 +202,7 @@ namespace EVTATRA.Project.Setup
                             {
                                 continue;
                             }
-                            ZipFileExtensions.ExtractToFile(entry, destPath, overwrite: true);
+                            entry.ExtractToFile(destPath, overwrite: true);
                         }
                     }
                     AppendLog($"解压完成，正在删除安装包...");
